@@ -269,6 +269,244 @@ internal sealed partial class Driver : IDisposable {
         }
     }
 
+    /// <summary>
+    /// A request is a 24-byte header of op, handle and four arguments (little-endian), followed by
+    /// the PASSTHRU_MSG slots the op takes. The op numbers follow the J2534 function order, from
+    /// Open (1) to SetProgrammingVoltage (13).
+    /// </summary>
+    private unsafe byte[] ExecuteRequest(byte[] request) {
+        if (request == null || request.Length < 24)
+            throw new System.IO.InvalidDataException("J2534 request is too short.");
+        uint op = BitConverter.ToUInt32(request, 0);
+        uint handle = BitConverter.ToUInt32(request, 4);
+        uint a = BitConverter.ToUInt32(request, 8);
+        uint b = BitConverter.ToUInt32(request, 12);
+        uint c = BitConverter.ToUInt32(request, 16);
+        uint id;
+        int result;
+        switch (op) {
+        case 1: {
+            CheckLength(request, 0);
+            // The battery device is open between TryBattery calls and has to go first.
+            if (!CloseStandby()) return Reply(Failed, 0, Empty, "Could not close the battery device.");
+            result = Export<Open>("PassThruOpen")(IntPtr.Zero, out id);
+            if (result == 0) devices.Add(id);
+            return Result(result, id, Empty);
+        }
+        case 2: {
+            CheckLength(request, 0);
+            KnownDevice(handle);
+            ReleaseVoltages(handle);
+            result = Export<Handle>("PassThruClose")(handle);
+            if (result == 0) {
+                devices.Remove(handle);
+                activePins.Remove(handle);
+                foreach (uint channel in new System.Collections.Generic.List<uint>(channels.Keys))
+                    if (channels[channel] == handle) ResetChannel(channel);
+            }
+            return Result(result, 0, Empty);
+        }
+        case 3: {
+            CheckLength(request, 0);
+            KnownDevice(handle);
+            result = Export<Connect>("PassThruConnect")(handle, a, b, c, out id);
+            if (result == 0) {
+                ResetChannel(id);
+                channels[id] = handle;
+                if (a == 6) isoChannels.Add(id);
+                if (IsSci(a)) sciChannels.Add(id);
+            }
+            return Result(result, id, Empty);
+        }
+        case 4: {
+            CheckLength(request, 0);
+            KnownChannel(handle);
+            result = Export<Handle>("PassThruDisconnect")(handle);
+            if (result == 0) ResetChannel(handle);
+            return Result(result, 0, Empty);
+        }
+        case 5: {
+            CheckLength(request, 0);
+            CheckCount(a, b);
+            KnownChannel(handle);
+            uint count = a;
+            byte[] messages = new byte[(int)a * MessageSize];
+            fixed (byte* data = messages)
+                result = Export<Messages>("PassThruReadMsgs")(handle, new IntPtr(data), ref count, b);
+            if (count > a) throw new System.IO.InvalidDataException("The driver returned more messages than requested.");
+            // A timeout or an empty buffer is an answer, not a failure: the messages read so far
+            // come back with it.
+            if (result != 0 && result != 9 && result != 16) return Result(result, 0, Empty);
+            byte[] payload = new byte[(int)count * MessageSize];
+            Buffer.BlockCopy(messages, 0, payload, 0, payload.Length);
+            return Reply(result, count, payload, null);
+        }
+        case 6: {
+            CheckCount(a, b);
+            CheckLength(request, (int)a);
+            KnownChannel(handle);
+            for (int i = 0; i < (int)a; i++) {
+                CheckMessageSize(request, 24 + i * MessageSize);
+                if (BlocksSciVoltage(handle, request, 24 + i * MessageSize))
+                    return Reply(Failed, 0, Empty, VoltageDenied);
+            }
+            uint count = a;
+            fixed (byte* data = request)
+                result = Export<Messages>("PassThruWriteMsgs")(handle, new IntPtr(data + 24), ref count, b);
+            return Result(result, count, Empty);
+        }
+        case 7: {
+            CheckLength(request, 1);
+            KnownChannel(handle);
+            CheckMessageSize(request, 24);
+            if (BlocksSciVoltage(handle, request, 24)) return Reply(Failed, 0, Empty, VoltageDenied);
+            fixed (byte* data = request)
+                result = Export<Periodic>("PassThruStartPeriodicMsg")(handle, new IntPtr(data + 24), out id, a);
+            return Result(result, id, Empty);
+        }
+        case 8:
+        case 10: {
+            CheckLength(request, 0);
+            KnownChannel(handle);
+            result = Export<Stop>(op == 8 ? "PassThruStopPeriodicMsg" : "PassThruStopMsgFilter")(handle, a);
+            return Result(result, 0, Empty);
+        }
+        case 9: {
+            // Mask and pattern always come; the flow-control message only when [12] is 1.
+            if (b > 1) throw new System.IO.InvalidDataException("Invalid filter message count.");
+            CheckLength(request, 2 + (int)b);
+            KnownChannel(handle);
+            for (int i = 0; i < 2 + (int)b; i++) CheckMessageSize(request, 24 + i * MessageSize);
+            fixed (byte* data = request)
+                result = Export<Filter>("PassThruStartMsgFilter")(handle, a, new IntPtr(data + 24),
+                    new IntPtr(data + 24 + MessageSize),
+                    b == 1 ? new IntPtr(data + 24 + 2 * MessageSize) : IntPtr.Zero, out id);
+            return Result(result, id, Empty);
+        }
+        case 11: {
+            CheckLength(request, 0);
+            KnownDevice(handle);
+            StringBuilder firmware = new StringBuilder(80), dll = new StringBuilder(80), api = new StringBuilder(80);
+            result = Export<Version>("PassThruReadVersion")(handle, firmware, dll, api);
+            if (result != 0) return Result(result, 0, Empty);
+            // Three 80-byte fields, each ending in a zero byte: firmware, DLL and API version.
+            byte[] payload = new byte[240];
+            string[] fields = { firmware.ToString(), dll.ToString(), api.ToString() };
+            for (int i = 0; i < 3; i++) {
+                byte[] text = Encoding.Default.GetBytes(fields[i]);
+                Buffer.BlockCopy(text, 0, payload, i * 80, Math.Min(text.Length, 79));
+            }
+            return Reply(0, 0, payload, null);
+        }
+        case 12:
+            return ExecuteIoctl(request, handle, a, b, c);
+        case 13: {
+            CheckLength(request, 0);
+            KnownDevice(handle);
+            if (!ValidPinVoltage(a, b)) return Reply(InvalidPin, 0, Empty, "Invalid pin or voltage.");
+            if (!AllowProgrammingVoltage && b != VoltageOff) return Reply(Failed, 0, Empty, VoltageDenied);
+            return Result(ApplyVoltage(handle, a, b), 0, Empty);
+        }
+        default:
+            return Reply(Unsupported, 0, Empty, "Unsupported J2534 function.");
+        }
+    }
+
+    /// <summary>
+    /// Vendor IOCTLs (0x10000 and up) carry their input after the header, with its length at [12],
+    /// the output capacity at [16] and the catalog tag at [20]. GET_CONFIG and SET_CONFIG carry
+    /// [12] bytes of 8-byte parameter and value pairs.
+    /// </summary>
+    private unsafe byte[] ExecuteIoctl(byte[] request, uint handle, uint ioctl, uint b, uint c) {
+        int result;
+        if (ioctl >= 0x00010000) {
+            byte[] payload;
+            fixed (byte* data = request)
+                result = RunVendorIoctl(handle, ioctl, b, c, BitConverter.ToUInt32(request, 20),
+                                        new IntPtr(data + 24), (uint)request.Length - 24, out payload);
+            return Result(result, 0, payload);
+        }
+        switch (ioctl) {
+        case 3:
+        case 14: {
+            CheckLength(request, 0);
+            KnownDevice(handle);
+            uint value = VoltageOff;
+            result = Export<Ioctl>("PassThruIoctl")(handle, ioctl, IntPtr.Zero, (IntPtr)(&value));
+            return Result(result, value, Empty);
+        }
+        case 7:
+        case 8:
+        case 9:
+        case 10:
+            CheckLength(request, 0);
+            KnownChannel(handle);
+            result = Export<Ioctl>("PassThruIoctl")(handle, ioctl, IntPtr.Zero, IntPtr.Zero);
+            if (result == 0 && ioctl == 8) deferredReads.Remove(handle);
+            return Result(result, 0, Empty);
+        case 1:
+        case 2: {
+            if (b == 0 || b % 8 != 0 || request.Length != 24 + b)
+                throw new System.IO.InvalidDataException("Invalid configuration list.");
+            KnownChannel(handle);
+            byte[] pairs = new byte[b];
+            Buffer.BlockCopy(request, 24, pairs, 0, pairs.Length);
+            fixed (byte* items = pairs) {
+                ConfigList list = new ConfigList { Count = b / 8, Items = new IntPtr(items) };
+                result = Export<Ioctl>("PassThruIoctl")(handle, ioctl, new IntPtr(&list), IntPtr.Zero);
+            }
+            return Result(result, 0, ioctl == 1 ? pairs : Empty);
+        }
+        default:
+            return Reply(Unsupported, 0, Empty, "Unsupported IOCTL.");
+        }
+    }
+
+    /// <summary>
+    /// A failing call carries the driver's PassThruGetLastError text; a driver without that export
+    /// leaves the text empty so its status still comes back.
+    /// </summary>
+    private byte[] Result(int status, uint value, byte[] payload) {
+        if (status == 0) return Reply(0, value, payload, null);
+        StringBuilder text = new StringBuilder(80);
+        try {
+            if (Export<LastError>("PassThruGetLastError")(text) != 0) text.Length = 0;
+        }
+        catch (MissingMethodException) { text.Length = 0; }
+        return Reply(status, value, Empty, text.ToString());
+    }
+
+    private static void CheckLength(byte[] request, int messages) {
+        if (request.Length != 24 + messages * MessageSize)
+            throw new System.IO.InvalidDataException("J2534 request has the wrong length.");
+    }
+
+    private static void CheckCount(uint count, uint timeout) {
+        if (count == 0) throw new System.IO.InvalidDataException("J2534 message count is zero.");
+        if (count > MaxMessages || timeout > MaxTimeout)
+            throw new VendorRequestException(ExceededLimit, "Message count or timeout exceeds the limit.");
+    }
+
+    private void KnownDevice(uint device) {
+        if (!devices.Contains(device)) throw new VendorRequestException(InvalidDevice, "Unknown device ID.");
+    }
+
+    private void KnownChannel(uint channel) {
+        if (!channels.ContainsKey(channel)) throw new VendorRequestException(InvalidChannel, "Unknown channel ID.");
+    }
+
+    /// <summary>
+    /// Waiting out a network loss is safe only while no pin carries programming voltage or a short
+    /// to ground; open devices and channels may stay.
+    /// </summary>
+    internal bool SafeToWait {
+        get {
+            foreach (System.Collections.Generic.HashSet<uint> pins in activePins.Values)
+                if (pins.Count != 0) return false;
+            return true;
+        }
+    }
+
     // PassThruClose may reuse a channel ID. Drop any bytes queued by the
     // closed session so they cannot answer the next request.
     private void ResetChannel(uint channel) {

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
+using Z32Codex;
 
 internal static class Activation {
   private const string LicensePrefix = "DM3:";
@@ -159,7 +160,7 @@ internal static class Activation {
       {"id", id}, {"code", code}, {"pub", pub}, {"nonce", nonce}, {"origin", origin}, {"pair", hash},
       {"sig", key.Sign(text)}};
     if (action == "session") { values.Add("lookup", lookup); values.Add("box", box); }
-    Dictionary<string, object> o = LicenseApi.Post(action, values);
+    Dictionary<string, string> o = LicenseApi.Post(action, values);
     string gotId = LicenseApi.Get(o, "id"), expiry = LicenseApi.Get(o, "expiry");
     string until = LicenseApi.Get(o, "until"), signature = LicenseApi.Get(o, "signature");
     // At activation id is empty, so any returned id is accepted. For a session the id must match.

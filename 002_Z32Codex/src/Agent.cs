@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
+using Z32Codex;
 
 internal static class Agent {
     private static readonly CancellationTokenSource stopPoll = new CancellationTokenSource();

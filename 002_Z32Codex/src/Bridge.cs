@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
+using Z32Codex;
 
 static class Http {
     internal static bool SupportsStream;

@@ -18,11 +18,13 @@ internal static class Dm {
     /// Draws one line, trimmed with an ellipsis, vertically centred; null draws as empty text.
     /// </summary>
     public static void T(Graphics g,string text,int x,int y,int w,int h,float size,Color color,bool bold=false,bool right=false,bool mono=false){using(Font f=F(size,bold,mono))using(SolidBrush b=new SolidBrush(color))using(StringFormat s=new StringFormat{Alignment=right?StringAlignment.Far:StringAlignment.Near,LineAlignment=StringAlignment.Center,FormatFlags=StringFormatFlags.NoWrap,Trimming=StringTrimming.EllipsisCharacter})g.DrawString(text ?? "",f,b,new RectangleF(x,y,w,h),s);}
+    public static void T(Graphics g,string text,int x,int y,int w,int h,float size){T(g,text,x,y,w,h,size,Muted);}
     public static void Rule(Graphics g,int x,int y,int w){using(Pen p=new Pen(Line))g.DrawLine(p,x,y,x+w,y);}
     /// <summary>
     /// Expects w and h to be at least 2*r, or the corner arcs overlap.
     /// </summary>
     public static GraphicsPath Round(int x,int y,int w,int h,int r){GraphicsPath p=new GraphicsPath();int d=r*2;p.AddArc(x,y,d,d,180,90);p.AddArc(x+w-d,y,d,d,270,90);p.AddArc(x+w-d,y+h-d,d,d,0,90);p.AddArc(x,y+h-d,d,d,90,90);p.CloseFigure();return p;}
+    public static void Box(Graphics g,int x,int y,int w,int h){Box(g,x,y,w,h,White,Line,10);}
     public static void Box(Graphics g,int x,int y,int w,int h,Color fill,Color edge,int radius=10){using(GraphicsPath p=Round(x,y,w,h,radius))using(SolidBrush b=new SolidBrush(fill))using(Pen e=new Pen(edge)){g.FillPath(b,p);g.DrawPath(e,p);}}
     /// <summary>
     /// A 20 px halo at alpha 30 sits behind a 10 px solid dot, both centred on x,y.

@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Z32Codex;
 
 sealed class Operator : IDisposable {
     static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using Z32Codex;
 
 // Short session codes: 12 characters from an alphabet without the ambiguous I, O, 0 and 1.
 // The code keys an AES box that holds the operator's origin alias and pairing key. A lookup sends only
@@ -85,4 +86,9 @@ static class ShortCode {
       throw new InvalidDataException(Lang.T("Не удалось проверить код сеанса. Запросите новый код.", "Could not verify the session code. Ask for a new code."), x);
     }
   }
+}
+// The body {"lookup": "<digest>"} of the licence service's resolve call.
+sealed class z<T> {
+  public T lookup;
+  internal z(T lookup) { this.lookup = lookup; }
 }

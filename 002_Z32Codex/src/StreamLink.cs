@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using Z32Codex;
 
 // Binary WebSocket link to the Operator PC. D5START/D5READY (D6START/D6READY when receive continuations are
 // supported) opens it; then J2534 requests arrive and results go back prefixed with a 4-byte driver duration.

@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
+using Z32Codex;
 
 internal static class UpdateService {
  static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
