@@ -239,7 +239,7 @@ internal static class Activation {
 
   internal static string SessionOrigin(string name) {
     if (Regex.IsMatch(name, @"\Adm1-[a-f0-9]{32}\z"))
-      return "https://diagmost.zalvozosys.example/direct/" + name.Substring(4);
+      return PublicRoot.Endpoint + "/direct/" + name.Substring(4);
     return "https://" + name + ".trycloudflare.com";
   }
 

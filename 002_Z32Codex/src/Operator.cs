@@ -15,7 +15,7 @@ using Z32Codex;
 
 sealed class Operator : IDisposable {
     static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
-    static readonly string SessionFolder = Path.Combine(Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DrariDor");
+    static readonly string SessionFolder = Path.Combine(Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DiagMost");
     static readonly object logLock = new object();
     Process relay, tunnel;
     string relayFault = "";

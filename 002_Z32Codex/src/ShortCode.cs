@@ -74,7 +74,7 @@ static class ShortCode {
           var plain = Encoding.ASCII.GetString(dec.TransformFinalBlock(packed, 16, packed.Length - 48));
           var direct = Regex.Match(plain, @"\A@dm1-([a-f0-9]{32})\.([a-f0-9]{32})\z");
           if (direct.Success) {
-            return new OperatorCode { Origin = "https://relay.example/direct/" + direct.Groups[1].Value, Key = direct.Groups[2].Value, Direct = true };
+            return new OperatorCode { Origin = PublicRoot.Endpoint + "/direct/" + direct.Groups[1].Value, Key = direct.Groups[2].Value, Direct = true };
           }
           var parts = Regex.Match(plain, @"\A([a-z0-9-]{1,63})\.([a-f0-9]{32})\z");
           if (!parts.Success) throw new InvalidDataException();
