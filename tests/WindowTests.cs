@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -29,6 +30,25 @@ public class WindowTests {
                     form.Close();
                 }
         });
+    }
+
+    [Fact]
+    public void LanguageChoiceRelabelsTheWindow() {
+        string before = Lang.Preference;
+        Ui(() => {
+            using (var form = new MainForm(false)) {
+                form.Show(); Application.DoEvents();
+                try {
+                    form.ChooseLanguage("ru");
+                    Assert.Equal("DiagMost  ·  Клиент", form.Text);
+                    form.ChooseLanguage("en");
+                    Assert.Equal("DiagMost  ·  Client", form.Text);
+                    Assert.Equal("en", Lang.Preference);
+                } finally { form.ChooseLanguage(before); form.Close(); }
+            }
+        });
+        Assert.Equal("ru", Lang.Resolve("auto", CultureInfo.GetCultureInfo("ru-RU")));
+        Assert.Equal("en", Lang.Resolve("auto", CultureInfo.GetCultureInfo("de-DE")));
     }
 
     [Fact]
