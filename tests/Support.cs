@@ -18,8 +18,8 @@ static class Support {
     /// <summary>A J2534 request: op, handle and three arguments, then empty message slots.</summary>
     internal static byte[] Q(uint op, uint handle, uint a = 0, uint b = 0, uint c = 0, int messages = 0) {
         var q = new byte[24 + 4152 * messages];
-        foreach (var field in new[] { Tuple.Create(0, op), Tuple.Create(4, handle), Tuple.Create(8, a), Tuple.Create(12, b), Tuple.Create(16, c) })
-            Buffer.BlockCopy(BitConverter.GetBytes(field.Item2), 0, q, field.Item1, 4);
+        uint[] header = { op, handle, a, b, c };
+        for (int i = 0; i < header.Length; i++) Buffer.BlockCopy(BitConverter.GetBytes(header[i]), 0, q, 4 * i, 4);
         return q;
     }
 

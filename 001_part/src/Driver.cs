@@ -337,9 +337,8 @@ internal sealed partial class Driver : IDisposable {
             // A timeout or an empty buffer is an answer, not a failure: the messages read so far
             // come back with it.
             if (result != 0 && result != 9 && result != 16) return Result(result, 0, Empty);
-            byte[] payload = new byte[(int)count * MessageSize];
-            Buffer.BlockCopy(messages, 0, payload, 0, payload.Length);
-            return Reply(result, count, payload, null);
+            if (count < a) Array.Resize(ref messages, (int)count * MessageSize);
+            return Reply(result, count, messages, null);
         }
         case 6: {
             CheckCount(a, b);
