@@ -103,7 +103,7 @@ public class DriverTests {
                     call.Response.ContentLength64 = next.Length;
                     call.Response.OutputStream.Write(next, 0, next.Length); call.Response.Close();
                 }
-            } catch (HttpListenerException) { }
+            } catch (Exception) when (!listener.IsListening) { }
         }) { IsBackground = true };
         relay.Start();
         using (var driver = new Driver(Sim().Library))
