@@ -292,9 +292,10 @@ static class Agent {
     } catch (WebException exception) {
       HttpWebResponse response = exception.Response as HttpWebResponse;
       bool retryable;
-      using (response) retryable = !stopping && attempt < 4 &&
+      retryable = !stopping && attempt < 4 &&
         (response == null || (int)response.StatusCode >= 500);
       if (!retryable) throw;
+      if (response != null) response.Dispose();
       Thread.Sleep(1250);
     }
   }

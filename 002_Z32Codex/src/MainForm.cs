@@ -97,7 +97,7 @@ internal sealed class MainForm : Shell {
         tips.SetToolTip(bridge, Lang.T("Симулятор без адаптеров и мост между двумя стендами J2534.", "Simulate a bench without adapters or link two J2534 test benches."));
         tips.SetToolTip(review, Lang.T("Открыть отклонения, коды драйвера и ответы ожидания из журнала J2534.", "Review anomalies, driver codes and pending responses in the J2534 log."));
         UpdateLicenseBadge();
-        State(Lang.T("Сеанс не создан", "No active session"), start.Enabled ? Lang.T("Создайте сеанс и передайте код клиенту.", "Create a session and give the code to the client.") : Lang.T("Установите компонент «Оператор», чтобы создать сеанс.", "Install the Operator component to create a session."), false);
+        if (session == null && !failed) State(Lang.T("Сеанс не создан", "No active session"), start.Enabled ? Lang.T("Создайте сеанс и передайте код клиенту.", "Create a session and give the code to the client.") : Lang.T("Установите компонент «Оператор», чтобы создать сеанс.", "Install the Operator component to create a session."), false);
         home.AccessibleDescription = heading + ". " + detail;
     }
     public MainForm(bool operatorMode) : base(944, false) {
