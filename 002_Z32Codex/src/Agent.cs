@@ -368,7 +368,7 @@ internal static class Agent {
                 return issued;
             } catch (WebException ex) {
                 HttpWebResponse response = ex.Response as HttpWebResponse;
-                if (stopping || attempt >= 4 || (response != null && (int)response.StatusCode < 500)) throw; if (response != null) response.Dispose();
+                if (stopping || attempt >= 4 || (response != null && (int)response.StatusCode < 500)) throw; ReleaseResponse(ex);
                 Thread.Sleep(1250);
             }
         }
