@@ -49,7 +49,7 @@ static class ShortCode {
   }
   internal static OperatorCode Resolve(string input) {
     var code = Normalize(input);
-    var found = LicenseApi.Post("resolve", new z<string>(Lookup(code)));
+    var found = LicenseApi.Post("resolve", new { lookup = Lookup(code) });
     return Open(code, LicenseApi.Get(found, "box"));
   }
   internal static OperatorCode Open(string input, string box) {
@@ -86,9 +86,4 @@ static class ShortCode {
       throw new InvalidDataException(Lang.T("Не удалось проверить код сеанса. Запросите новый код.", "Could not verify the session code. Ask for a new code."), x);
     }
   }
-}
-// The body {"lookup": "<digest>"} of the licence service's resolve call.
-sealed class z<T> {
-  public T lookup;
-  internal z(T lookup) { this.lookup = lookup; }
 }
