@@ -231,9 +231,7 @@ internal sealed partial class Driver : IDisposable {
         Buffer.BlockCopy(BitConverter.GetBytes(status), 0, response, 0, 4);
         Buffer.BlockCopy(BitConverter.GetBytes(value), 0, response, 4, 4);
         Buffer.BlockCopy(BitConverter.GetBytes(payload.Length), 0, response, 8, 4);
-        // ExceededLimit is 12, so this writes the text length at offset 12, directly after the
-        // payload length.
-        Buffer.BlockCopy(BitConverter.GetBytes(length), 0, response, ExceededLimit, 4);
+        Buffer.BlockCopy(BitConverter.GetBytes(length), 0, response, 12, 4);
         Buffer.BlockCopy(text, 0, response, 16, length);
         Buffer.BlockCopy(payload, 0, response, 16 + length, payload.Length);
         return response;
@@ -588,15 +586,15 @@ internal sealed partial class Driver : IDisposable {
                (BitConverter.ToUInt32(data, offset + 4) & 0x0B) != 0;
     }
 
-    internal static bool IsHeartbeat(byte[] q) {
-        return q.Length == MessageSize + 24 &&
-            BitConverter.ToUInt32(q, 0) == 6 &&
-            BitConverter.ToUInt32(q, 8) == 1 &&
-            BitConverter.ToUInt32(q, 24) == 6 &&
-            BitConverter.ToUInt32(q, 32) == 0x40 &&
-            BitConverter.ToUInt32(q, 40) == 6 &&
-            q[48] == 0 && q[49] == 0 && q[50] == 7 &&
-            q[51] == 0xDF && q[52] == 0x3E && q[53] == 0x80;
+    internal static bool IsHeartbeat(byte[] request) {
+        return request.Length == MessageSize + 24 &&
+            BitConverter.ToUInt32(request, 0) == 6 &&
+            BitConverter.ToUInt32(request, 8) == 1 &&
+            BitConverter.ToUInt32(request, 24) == 6 &&
+            BitConverter.ToUInt32(request, 32) == 0x40 &&
+            BitConverter.ToUInt32(request, 40) == 6 &&
+            request[48] == 0 && request[49] == 0 && request[50] == 7 &&
+            request[51] == 0xDF && request[52] == 0x3E && request[53] == 0x80;
     }
 
     public byte[] ExecuteFast(byte[] request, out uint millivolts,
@@ -666,12 +664,12 @@ internal sealed partial class Driver : IDisposable {
     // Concatenates [header][msg][msg]...
     private static byte[] Batch(byte[] header, byte[][] frames, int start, int end) {
         if (start == end) return header;
-        byte[] out_ = new byte[header.Length + (end - start) * MessageSize];
-        Buffer.BlockCopy(header, 0, out_, 0, header.Length);
+        byte[] batch = new byte[header.Length + (end - start) * MessageSize];
+        Buffer.BlockCopy(header, 0, batch, 0, header.Length);
         for (int i = start; i < end; i++)
-            Buffer.BlockCopy(frames[i], 16, out_, header.Length + (i - start) * MessageSize,
+            Buffer.BlockCopy(frames[i], 16, batch, header.Length + (i - start) * MessageSize,
                              MessageSize);
-        return out_;
+        return batch;
     }
 
     /// <summary>
@@ -679,14 +677,14 @@ internal sealed partial class Driver : IDisposable {
     /// received after a write of at least five data bytes. Such a frame keeps the loop reading
     /// instead of stopping.
     /// </summary>
-    private static bool PendingResponse(byte[] q, byte[] frame) {
-        return q.Length == MessageSize + 24 &&
-            BitConverter.ToUInt32(q, 40) >= 5 &&
-            (BitConverter.ToUInt32(q, 32) & 0x80) == 0 &&
+    private static bool PendingResponse(byte[] request, byte[] frame) {
+        return request.Length == MessageSize + 24 &&
+            BitConverter.ToUInt32(request, 40) >= 5 &&
+            (BitConverter.ToUInt32(request, 32) & 0x80) == 0 &&
             BitConverter.ToUInt32(frame, 16) == 6 &&
             (BitConverter.ToUInt32(frame, 20) & 0x8B) == 0 &&
             BitConverter.ToUInt32(frame, 32) == 7 &&
-            frame[44] == 0x7F && frame[45] == q[52] && frame[46] == 0x78;
+            frame[44] == 0x7F && frame[45] == request[52] && frame[46] == 0x78;
     }
 
     /// <summary>
@@ -703,7 +701,7 @@ internal sealed partial class Driver : IDisposable {
         // A stored reply is only handed out for a plain read asking for 1 to 1024 messages with a
         // timeout of at most 8000 ms. Other requests leave it queued.
         if (command == 5 && request.Length == 24 && count > 0 && count <= MaxMessages &&
-            BitConverter.ToUInt32(request, ExceededLimit) <= MaxTimeout &&
+            BitConverter.ToUInt32(request, 12) <= MaxTimeout &&
             deferredReads.TryGetValue(channel, out deferred)) {
             deferredReads.Remove(channel);
             LaptopTrace.Event("deferred_return");
@@ -720,8 +718,7 @@ internal sealed partial class Driver : IDisposable {
         if (command == 5 && !IsIndication(first, 16)) return first;
         // Window = what the tester allots less what the write used, capped at 90 ms.
         int window = 90;
-        // ExceededLimit is 12, so this reads the timeout field of the request.
-        int allotted = BitConverter.ToInt32(request, ExceededLimit);
+        int allotted = BitConverter.ToInt32(request, 12);
         // For a read, the window is the tester's timeout minus the time the first read took. For
         // example, 50 ms allotted and 20 ms used leaves 30 ms. It can fall to zero or below, which
         // disables follow-up reads.
@@ -754,7 +751,7 @@ internal sealed partial class Driver : IDisposable {
             if (bridge) remaining = Math.Min(remaining, 25);
             // The timeout is written as a single byte. That holds because remaining never exceeds
             // 90, or at most 180 after the window is replaced by extraEcus.
-            msg[ExceededLimit] = (byte)remaining;
+            msg[12] = (byte)remaining;
             byte[] reply = Execute(msg, sent > 0 ? "follow" : "prefetch");
             int status = BitConverter.ToInt32(reply, 0);
             if (status != 0) {
@@ -790,10 +787,10 @@ internal sealed partial class Driver : IDisposable {
         // header. For example, with five frames and two sent, the count is 3 and the length is 3 ×
         // 4152.
         if (sent == 0) return Batch(first, frames, 0, nFrames);
-        byte[] out_ = Batch(new byte[16], frames, sent, nFrames);
-        Buffer.BlockCopy(BitConverter.GetBytes(nFrames - sent), 0, out_, 4, 4);
-        Buffer.BlockCopy(BitConverter.GetBytes(out_.Length - 16), 0, out_, 8, 4);
-        return out_;
+        byte[] rest = Batch(new byte[16], frames, sent, nFrames);
+        Buffer.BlockCopy(BitConverter.GetBytes(nFrames - sent), 0, rest, 4, 4);
+        Buffer.BlockCopy(BitConverter.GetBytes(rest.Length - 16), 0, rest, 8, 4);
+        return rest;
     }
 
     /// <summary>
@@ -844,7 +841,7 @@ internal sealed partial class Driver : IDisposable {
     /// output-only, and a fixed-size kind up to 4096 must equal its length.
     /// </summary>
     private static bool VendorLength(uint kind, uint length, bool output) {
-        if (kind == VendorArray) return length >= 1 && length <= VendorArray;
+        if (kind == VendorArray) return length >= 1 && length <= 0x10000;
         if (kind == VendorAscii) return output && length == 80;
         return kind <= 4096 && kind == length;
     }
