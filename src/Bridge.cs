@@ -222,20 +222,20 @@ sealed class UiMetrics : IDisposable {
 		if (stopped || request.Length < 24 || response.Length < 16) return;
 		uint op = BitConverter.ToUInt32(request, 0);
 		uint handle = BitConverter.ToUInt32(request, 4);
-		uint timeout = BitConverter.ToUInt32(request, 8);
+		uint arg = BitConverter.ToUInt32(request, 8);
 		int rc = BitConverter.ToInt32(response, 0);
 		uint value = BitConverter.ToUInt32(response, 4);
 		uint n = BitConverter.ToUInt32(response, 12);
 		// n is the length after the 16-byte header. With 16UL, 16 + n cannot wrap around. For
 		// example, n = 79 needs at least 95 bytes.
 		if (n > 79 || 16UL + n > (uint)response.Length) return;
-		bool battery = op == 12 && timeout == 3;
+		bool battery = op == 12 && arg == 3;
 		// ReadMsgs with rc 9 or 16 is not counted as an error.
 		if (rc != 0 && !(op == 5 && (rc == 9 || rc == 16))) errors++;
-		// Sent messages count only when the request holds exactly timeout records of 4152 bytes.
-		// For example, timeout 2 needs 24 + 8304 = 8328 bytes.
-		if (op == 6 && !follow && rc == 0 && value <= timeout && timeout <= 1024 &&
-			request.Length == 24 + timeout * 4152)
+		// Sent messages count only when the request holds exactly arg records of 4152 bytes.
+		// For example, arg 2 needs 24 + 8304 = 8328 bytes.
+		if (op == 6 && !follow && rc == 0 && value <= arg && arg <= 1024 &&
+			request.Length == 24 + arg * 4152)
 			tx += value;
 		// Records of 4152 bytes follow the header and n bytes. A partial tail is skipped.
 		if (op == 5 || op == 6) for (int p = 16 + (int)n; p + 4152 <= response.Length; p += 4152) {

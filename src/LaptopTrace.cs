@@ -193,7 +193,7 @@ static class LaptopTrace {
     // PassThruMsg, little-endian: 4 protocol, 4 reception flags, 4 transmission flags,
     // 4 device timestamp, 4 data size, 4 extended flags, then CAN ID and payload.
     uint proto = U(b, p), rx = U(b, p + 4), tx = U(b, p + 8), size = U(b, p + 16);
-    var text = " proto=" + proto + " rx=0x" + rx.ToString("X") + " tx=0x" + U(b, p + 8).ToString("X") + " device_us=" + U(b, p + 12) + " size=" + size;
+    var text = " proto=" + proto + " rx=0x" + rx.ToString("X") + " tx=0x" + tx.ToString("X") + " device_us=" + U(b, p + 12) + " size=" + size;
     // Each message is a 24-byte header plus up to 4128 data bytes. Outside those bounds, or for
     // other protocols, only the header fields are logged.
     if (size < 4 || size > 4128 || (proto != 6 && proto != 5) || p + 24 + size > b.Length) return text;
@@ -213,39 +213,39 @@ static class LaptopTrace {
   public static void BeginJob(int wireSize) { PauseUploads(); job++; Line("event=received wire_bytes=" + wireSize); }
   public static void Event(string name) { Line("event=" + name); }
   public static void Sent(int bytes, int extra) { Line("event=exchange_start wire_bytes=" + bytes + " appended=" + extra); }
-  public static void Call(byte[] q, byte[] r, string origin, long started) {
+  public static void Call(byte[] request, byte[] reply, string origin, long started) {
     if (!active) return;
     try {
       var elapsed = Us(Stopwatch.GetTimestamp() - started);
-      uint op = U(q, 0), arg = U(q, 8), result = U(r, 4);
-      int rc = BitConverter.ToInt32(r, 0);
-      var item = "op=" + Names[op < Names.Length ? op : 0] + " origin=" + origin + " handle=" + U(q, 4) +
+      uint op = U(request, 0), arg = U(request, 8), result = U(reply, 4);
+      int rc = BitConverter.ToInt32(reply, 0);
+      var item = "op=" + Names[op < Names.Length ? op : 0] + " origin=" + origin + " handle=" + U(request, 4) +
         " rc=" + rc + " elapsed_us=" + elapsed;
       if (op == 5 || op == 6) {
-        item += " requested=" + arg + " count=" + result + " timeout_ms=" + U(q, 12);
+        item += " requested=" + arg + " count=" + result + " timeout_ms=" + U(request, 12);
         // Each message slot is 4152 bytes (24 + 4128). WriteMsgs uses the requested count.
         // ReadMsgs uses the returned count, capped by how many whole slots the reply holds, so
         // 10,000 bytes gives 2.
-        int retained = (int)Math.Min(16u, op == 6 ? arg : Math.Min(result, U(r, 8) / 4152u));
+        int retained = (int)Math.Min(16u, op == 6 ? arg : Math.Min(result, U(reply, 8) / 4152u));
         // No envelopes means the header above already describes the result, including its rejection code.
         if (retained == 0) Line(item);
         // This explicitly records truncation beyond the first 16 messages.
         if (retained == 16 && (op == 6 ? arg : result) > 16) Line(item + " detail_limit=16");
         // Written messages start at offset 24 of the request. Read messages start at 16 plus the
         // offset stored at byte 12 of the reply.
-        for (int i = 0; i < retained; i++) Line(item + " idx=" + i + (op == 6 ? Frame(q, 24 + i * 4152) : Frame(r, 16 + (int)U(r, 12) + i * 4152)));
+        for (int i = 0; i < retained; i++) Line(item + " idx=" + i + (op == 6 ? Frame(request, 24 + i * 4152) : Frame(reply, 16 + (int)U(reply, 12) + i * 4152)));
         // Read and write calls end here and never reach the single line below.
         return;
       } else if (op == 12) {
         item += " ioctl=" + arg;
-        if (arg >= 0x10000) item += " vendor_id=0x" + arg.ToString("X8") + " in_bytes=" + U(q, 12) + " out_capacity=" + U(q, 16) + " out_bytes=" + U(r, 8);
+        if (arg >= 0x10000) item += " vendor_id=0x" + arg.ToString("X8") + " in_bytes=" + U(request, 12) + " out_capacity=" + U(request, 16) + " out_bytes=" + U(reply, 8);
         if (arg == 3 && rc == 0) item += " mv=" + result;
         if (arg == 8) item += " action=CLEAR_RX_BUFFER";
         if (arg == 7) item += " action=CLEAR_TX_BUFFER";
       } else if (op == 13) {
-        item += " pin=" + arg + " voltage=" + U(q, 12);
+        item += " pin=" + arg + " voltage=" + U(request, 12);
       } else if (op == 3) {
-        item += " proto=" + arg + " baud=" + U(q, 16);
+        item += " proto=" + arg + " baud=" + U(request, 16);
       }
       // For Open, Connect and StartMsgFilter the result field holds the new id.
       if (op == 1 || op == 3 || op == 9) item += " result_id=" + result;
