@@ -66,7 +66,7 @@ internal sealed class LicenseDialog : Form {
             "A session is starting or in progress. To replace the license, wait for diagnostics to finish and close the session."), Dm.Muted);
         else {
             prompt = Caption("", 22, keyTop + 107, 360, 28, 15, Dm.Ink, true);
-            Dm.Put(this, show, 435, keyTop + 108, 126, 26); show.CheckedChanged += (object param0, EventArgs param1) => { code.UseSystemPasswordChar = !show.Checked; };
+            Dm.Put(this, show, 435, keyTop + 108, 126, 26); show.CheckedChanged += (object sender, EventArgs e) => { code.UseSystemPasswordChar = !show.Checked; };
             var field = new Surface { BackColor = Dm.White };
             Dm.Put(this, field, 23, keyTop + 142, 410, 40);
             field.Paint += (object sender, PaintEventArgs e) => Dm.Box(e.Graphics, 1, 1, 407, 37, Dm.White, code.Focused ? Dm.Amber : Dm.Line, 6);
@@ -76,10 +76,10 @@ internal sealed class LicenseDialog : Form {
             code.Leave += delegate { field.Invalidate(); };
             // After a successful activation AcceptButton moves to close, and typing a new key
             // moves it back to submit.
-            code.TextChanged += (object param0, EventArgs param1) => { if (!busy && code.TextLength > 0) AcceptButton = submit; };
-            Dm.Put(field, code, 10, 10, 390, 22); field.Click += (object param0, EventArgs param1) => code.Focus();
+            code.TextChanged += (object sender, EventArgs e) => { if (!busy && code.TextLength > 0) AcceptButton = submit; };
+            Dm.Put(field, code, 10, 10, 390, 22); field.Click += (object sender, EventArgs e) => code.Focus();
             Dm.Put(this, paste, 443, keyTop + 142, 118, 40);
-            paste.Click += (object param0, EventArgs param1) => {
+            paste.Click += (object sender, EventArgs e) => {
                 try {
                     var value = Clipboard.GetText().Trim();
                     // Setting Text in code ignores MaxLength, so oversized clipboard text is
