@@ -212,10 +212,10 @@ sealed class Operator : IDisposable {
     }
     async Task<string> Connect(string folder, Task<string> probe) {
         bool preferBackup = await PreferBackup(probe);
-        string firstName = "unknown";
+        string srv = "unknown";
         // "timeout" means the probe was still running when PreferBackup returned.
-        if (probe.Status == TaskStatus.RanToCompletion) firstName = probe.Result; else if (probe.IsCompleted) firstName = "unknown"; else firstName = "timeout";
-        Log("dns_probe srv=" + firstName + " first=" + (preferBackup ? "backup" : "direct"));
+        if (probe.Status == TaskStatus.RanToCompletion) srv = probe.Result; else if (probe.IsCompleted) srv = "unknown"; else srv = "timeout";
+        Log("dns_probe srv=" + srv + " first=" + (preferBackup ? "backup" : "direct"));
         for (int order = 0; order < 2; order++) {
             // Mode 0 is auto and mode 1 is http2-ipv4. Auto runs first unless the DNS probe chose
             // the backup.
@@ -298,14 +298,14 @@ sealed class Operator : IDisposable {
         await Task.Run(() => BundleIntegrity.Verify(Root));
         if (disposed) throw new OperationCanceledException();
         string folder = Path.Combine(Root, "operator");
-        var watch = new ProcessStartInfo(Path.Combine(folder, "python", "python.exe"),
+        var startInfo = new ProcessStartInfo(Path.Combine(folder, "python", "python.exe"),
             "-I -B relay.py")
         { WorkingDirectory = folder, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         Log("start version=0.8.13");
         // The DNS probe runs while the relay starts; direct and test modes skip it.
         Task<string> probe = useDirect || PublicRoot.TestMode ? Task.FromResult("skip") : Task.Run(() => Discovery());
         relay = new Process();
-        relay.StartInfo = watch;
+        relay.StartInfo = startInfo;
         // Only a line starting with one of these error names is recorded. The last match wins and
         // is reported by StopReason.
         relay.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e) {
