@@ -13,7 +13,7 @@ internal sealed class CanRoute {
  /// <summary>
  /// IDs are limited to 11 bits (7FF) or 29 bits (1FFFFFFF).
  /// </summary>
- internal CanRoute(string request,string response,bool extended,bool iso){uint max=(uint)(extended?0x1FFFFFFFu:0x7FFu);RequestId=Parse(request,max);ResponseId=Parse(response,max);Extended=extended;IsoTp=iso;
+ internal CanRoute(string request,string response,bool extended,bool iso){uint max=extended?0x1FFFFFFFu:0x7FFu;RequestId=Parse(request,max);ResponseId=Parse(response,max);Extended=extended;IsoTp=iso;
   if(RequestId==ResponseId) throw new ArgumentException(Lang.T("Укажите разные ID запроса и ответа.","Use different request and response IDs."));}
  /// <summary>
  /// Hex digits only, at most 8; a "0x" prefix fails to parse.
@@ -63,8 +63,8 @@ internal sealed class CanOperatorSession {
  /// HTTP 409 on acquire means another program holds the adapter. Every other failure asks for a new
  /// session.
  /// </summary>
- private byte[] Post(string path,string bearer,byte[] q){bool cached,fresh;try{return Http.Request(root,"/local/can/"+path,bearer,q,-1,out cached,out fresh,uint.MaxValue,0,CancellationToken.None,21000,false);}catch(WebException ex){HttpWebResponse response=ex.Response as HttpWebResponse;int code=response==null?0:(int)response.StatusCode;if(response!=null)response.Close();if(path=="acquire"&&code==409)throw new IOException(Lang.T("Адаптер занят. Освободите его в других программах.","Adapter in use. Close other applications using it."));throw new IOException(Lang.T("Сеанс CAN Bridge недоступен","CAN Bridge session unavailable")+(code>0?" (HTTP "+code+")":"")+Lang.T(". Проверьте соединение и создайте новый сеанс.",". Check the connection and create a new session."));}}
- private byte[] Rpc(byte[] q){return Post("call",lease,q);}
+ private byte[] Post(string path,string bearer,byte[] request){bool cached,fresh;try{return Http.Request(root,"/local/can/"+path,bearer,request,-1,out cached,out fresh,uint.MaxValue,0,CancellationToken.None,21000,false);}catch(WebException ex){HttpWebResponse response=ex.Response as HttpWebResponse;int code=response==null?0:(int)response.StatusCode;if(response!=null)response.Close();if(path=="acquire"&&code==409)throw new IOException(Lang.T("Адаптер занят. Освободите его в других программах.","Adapter in use. Close other applications using it."));throw new IOException(Lang.T("Сеанс CAN Bridge недоступен","CAN Bridge session unavailable")+(code>0?" (HTTP "+code+")":"")+Lang.T(". Проверьте соединение и создайте новый сеанс.",". Check the connection and create a new session."));}}
+ private byte[] Rpc(byte[] request){return Post("call",lease,request);}
  internal void Run(string library,CanRoute route,Action<CanEvent> log,CancellationToken cancel){Stopwatch clock=Stopwatch.StartNew();cancel.ThrowIfCancellationRequested();if(!Online)throw new IOException(Lang.T("Подключите клиента.","Connect the client."));
   // The lease must be exactly 64 lowercase hex characters; \z also rejects a trailing newline.
   lease=Encoding.ASCII.GetString(Post("acquire",auth,new byte[0]));if(!Regex.IsMatch(lease,"\\A[0-9a-f]{64}\\z"))throw new InvalidDataException(Lang.T("Не получено подтверждение доступа к каналу.","Channel access was not confirmed."));
@@ -153,7 +153,7 @@ internal sealed class CanBench {
 internal sealed class CanBridgePort : ICanPort, IDisposable {
  internal CanBridgePort(Func<byte[],byte[]> rpc,CanRoute route):this(rpc,route,true){}
  internal CanBridgePort(string library,CanRoute route,bool remote):this((Func<byte[],byte[]>)null,route,remote){if(remote||string.IsNullOrEmpty(library))throw new ArgumentException(Lang.T("Выберите физический адаптер стенда.","Select a physical bench adapter."));this.library=library;}
- internal CanBridgePort(Func<byte[],byte[]> rpc,CanRoute route,bool remote){this.remote=remote;exchange=rpc;if(remote&&rpc==null)throw new ArgumentNullException("rpc");uint max=(uint)(route.Extended?0x1FFFFFFFu:0x7FFu);
+ internal CanBridgePort(Func<byte[],byte[]> rpc,CanRoute route,bool remote){this.remote=remote;exchange=rpc;if(remote&&rpc==null)throw new ArgumentNullException("rpc");uint max=route.Extended?0x1FFFFFFFu:0x7FFu;
   if(route.RequestId>max||route.ResponseId>max||route.ResponseId==route.RequestId)throw new ArgumentException(Lang.T("Нужны два разных CAN ID выбранной разрядности.","Enter two different CAN IDs of the selected bit width."));
   // The two sides swap IDs. The bench adapter listens on the request ID and sends on the response
   // ID; the client adapter does the opposite. J2534 protocol 6 is ISO 15765 and 5 is raw CAN. Flag
@@ -164,21 +164,21 @@ internal sealed class CanBridgePort : ICanPort, IDisposable {
  /// </summary>
  private const int Msg=4152;private readonly uint protocol,flags,txFlags,receiveId,sendId;private readonly string library;private readonly bool remote;private Func<byte[],byte[]> exchange;private Driver native;private uint device,channel,filter;private bool opened,connected,filtered,disposed;
  private static void Put(byte[] bytes,int offset,uint value){Buffer.BlockCopy(BitConverter.GetBytes(value),0,bytes,offset,4);}
- private static byte[] Command(uint op,uint id,uint a=0,uint b=0,uint c=0,int messages=0){byte[] q=new byte[24+Msg*messages];Put(q,0,op);Put(q,4,id);Put(q,8,a);Put(q,12,b);Put(q,16,c);return q;}
+ private static byte[] Command(uint op,uint id,uint a=0,uint b=0,uint c=0,int messages=0){byte[] request=new byte[24+Msg*messages];Put(request,0,op);Put(request,4,id);Put(request,8,a);Put(request,12,b);Put(request,16,c);return request;}
  /// <summary>
  /// DataSize counts the 4 big-endian ID bytes ahead of the payload, so a 3-byte request gives
  /// DataSize 7.
  /// </summary>
- private void Message(byte[] q,int index,uint id,byte[] payload){int offset=24+Msg*index;Put(q,offset,protocol);Put(q,offset+8,txFlags);Put(q,offset+16,(uint)(4+(payload==null?0:payload.Length)));for(int i=0;i<4;i++)q[offset+24+i]=(byte)(id>>(24-8*i));if(payload!=null)Buffer.BlockCopy(payload,0,q,offset+28,payload.Length);}
+ private void Message(byte[] request,int index,uint id,byte[] payload){int offset=24+Msg*index;Put(request,offset,protocol);Put(request,offset+8,txFlags);Put(request,offset+16,(uint)(4+(payload==null?0:payload.Length)));for(int i=0;i<4;i++)request[offset+24+i]=(byte)(id>>(24-8*i));if(payload!=null)Buffer.BlockCopy(payload,0,request,offset+28,payload.Length);}
  private string Prefix{get{return remote?Lang.T("Адаптер клиента","Client adapter"):Lang.T("Адаптер стенда","Bench adapter");}}
  /// <summary>
  /// The reply header holds error, count, message bytes and sidecar bytes, and the total length must
  /// match exactly. Only ReadMsgs (op 5) may carry message bytes. On a read, J2534 error 9 (timeout)
  /// and error 16 (empty buffer) with a zero count mean no frame arrived, not a failure.
  /// </summary>
- private byte[] Call(byte[] q,string operation){byte[] r=exchange(q);if(r==null||r.Length<16)throw BadReply(operation);int error=BitConverter.ToInt32(r,0);uint code=BitConverter.ToUInt32(r,4),size=BitConverter.ToUInt32(r,8),sidecar=BitConverter.ToUInt32(r,12);bool read=q[0]==5;bool valid=sidecar<=79u&&size<=4152u&&r.Length==16+sidecar+size&&(read||size==0);if(!valid)throw BadReply(operation);if(error!=0&&(!read||(error!=9&&(error!=16||code!=0))))throw new IOException(Prefix+" · "+operation+Lang.T(" · код J2534 "," · J2534 code ")+error+".");
+ private byte[] Call(byte[] request,string operation){byte[] reply=exchange(request);if(reply==null||reply.Length<16)throw BadReply(operation);int error=BitConverter.ToInt32(reply,0);uint code=BitConverter.ToUInt32(reply,4),size=BitConverter.ToUInt32(reply,8),sidecar=BitConverter.ToUInt32(reply,12);bool read=request[0]==5;bool valid=sidecar<=79u&&size<=Msg&&reply.Length==16+sidecar+size&&(read||size==0);if(!valid)throw BadReply(operation);if(error!=0&&(!read||(error!=9&&(error!=16||code!=0))))throw new IOException(Prefix+" · "+operation+Lang.T(" · код J2534 "," · J2534 code ")+error+".");
   // A read asks for one message, so the count is 0 or 1 and the size is exactly count × 4152.
-  if(read){if(code>1u||size!=code*4152u)throw BadReply(operation);}return r;}
+  if(read){if(code>1u||size!=code*Msg)throw BadReply(operation);}return reply;}
  private InvalidDataException BadReply(string operation){return new InvalidDataException(Prefix+Lang.T(" · неверный ответ "," · invalid response to ")+operation+".");}
  private uint Handle(byte[] request,string op){return BitConverter.ToUInt32(Call(request,op),4);}
  public void Open(){if(disposed||opened)throw new InvalidOperationException(Lang.T("Порт уже использован.","This port has already been used."));
@@ -198,16 +198,16 @@ internal sealed class CanBridgePort : ICanPort, IDisposable {
  /// Frames with any status bit in 0x0B, another protocol or the other ID width count as no frame.
  /// Any other status bit left over is rejected.
  /// </summary>
- public byte[] Read(int timeoutMs){EnsureOpen();if(timeoutMs<0||timeoutMs>8000)throw new ArgumentOutOfRangeException("timeoutMs");byte[] r=Call(Command(5,channel,1,(uint)timeoutMs,0,0),"ReadMsgs");if(BitConverter.ToUInt32(r,4)==0)return null;int offset=16+BitConverter.ToInt32(r,12);uint rx=BitConverter.ToUInt32(r,offset+4);if((rx&0x0Bu)!=0)return null;if(BitConverter.ToUInt32(r,offset)!=protocol||(rx&0x100)!=flags)return null;if((rx&0xFFFFFEFFu)!=0)throw BadReply("RxStatus 0x"+rx.ToString("X"));
+ public byte[] Read(int timeoutMs){EnsureOpen();if(timeoutMs<0||timeoutMs>8000)throw new ArgumentOutOfRangeException("timeoutMs");byte[] reply=Call(Command(5,channel,1,(uint)timeoutMs,0,0),"ReadMsgs");if(BitConverter.ToUInt32(reply,4)==0)return null;int offset=16+BitConverter.ToInt32(reply,12);uint rx=BitConverter.ToUInt32(reply,offset+4);if((rx&0x0Bu)!=0)return null;if(BitConverter.ToUInt32(reply,offset)!=protocol||(rx&0x100)!=flags)return null;if((rx&0xFFFFFEFFu)!=0)throw BadReply("RxStatus 0x"+rx.ToString("X"));
   // DataSize includes the 4 ID bytes, so ISO-TP carries 1 to 4095 data bytes and raw CAN 0 to 8.
-  uint size=BitConverter.ToUInt32(r,offset+16);if((protocol==6&&(size<5||size>4099))||(protocol==5&&(size<4||size>12)))throw BadReply("DataSize");uint extra=BitConverter.ToUInt32(r,offset+20);if(extra!=0&&extra!=size)throw BadReply("ExtraDataIndex");
+  uint size=BitConverter.ToUInt32(reply,offset+16);if((protocol==6&&(size<5||size>4099))||(protocol==5&&(size<4||size>12)))throw BadReply("DataSize");uint extra=BitConverter.ToUInt32(reply,offset+20);if(extra!=0&&extra!=size)throw BadReply("ExtraDataIndex");
   // A frame from any other ID is dropped as if nothing arrived.
-  uint id=0;for(int i=0;i<4;i++)id=(id<<8)|r[offset+24+i];if(id!=receiveId)return null;byte[] data=new byte[size-4];Buffer.BlockCopy(r,offset+28,data,0,data.Length);return data;}
+  uint id=0;for(int i=0;i<4;i++)id=(id<<8)|reply[offset+24+i];if(id!=receiveId)return null;byte[] data=new byte[size-4];Buffer.BlockCopy(reply,offset+28,data,0,data.Length);return data;}
  /// <summary>
  /// Each write sends one message, with a 5 s timeout for ISO-TP and 1 s for raw CAN. The adapter
  /// must report exactly one message sent.
  /// </summary>
- public void Write(byte[] data){EnsureOpen();if(data==null||(protocol==6?data.Length<1||data.Length>4095:data.Length>8))throw new ArgumentException(Lang.T("Длина сообщения не соответствует режиму CAN.","Message length does not match the selected CAN mode."));byte[] q=Command(6,channel,1,(uint)(protocol==6?5000:1000),0,1);Message(q,0,sendId,data);if(Handle(q,"WriteMsgs")!=1)throw new IOException(Prefix+Lang.T(" · передача не подтверждена. Повтора не будет."," · transmission not confirmed. No retry will be attempted."));}
+ public void Write(byte[] data){EnsureOpen();if(data==null||(protocol==6?data.Length<1||data.Length>4095:data.Length>8))throw new ArgumentException(Lang.T("Длина сообщения не соответствует режиму CAN.","Message length does not match the selected CAN mode."));byte[] request=Command(6,channel,1,(uint)(protocol==6?5000:1000),0,1);Message(request,0,sendId,data);if(Handle(request,"WriteMsgs")!=1)throw new IOException(Prefix+Lang.T(" · передача не подтверждена. Повтора не будет."," · transmission not confirmed. No retry will be attempted."));}
  /// <summary>
  /// Teardown runs in reverse order of Open and attempts every step. The first error is thrown only
  /// after all steps and the driver are released. Setting disposed first makes a second call a
