@@ -26,12 +26,12 @@ namespace Z32Codex {
             // header followed by dataCount data bytes. Offsets 5, 13 and 17 are bytes 0, 8 and 12
             // of the batch header.
             int count = wire[4];
-            uint timeout = BitConverter.ToUInt32(wire, 5);
-            uint printable = BitConverter.ToUInt32(wire, 13);
+            uint op = BitConverter.ToUInt32(wire, 5);
+            uint requested = BitConverter.ToUInt32(wire, 13);
             uint flags = BitConverter.ToUInt32(wire, 17);
-            bool countOk = (timeout == 6 && printable == (uint)count && count >= 1 && count <= 255) ||
-                           (timeout == 7 && count == 1) ||
-                           (timeout == 9 && flags <= 1 && count == 2 + flags);
+            bool countOk = (op == 6 && requested == (uint)count && count >= 1 && count <= 255) ||
+                           (op == 7 && count == 1) ||
+                           (op == 9 && flags <= 1 && count == 2 + flags);
             if (!countOk || Header + count * Message > Limit) throw new InvalidDataException("Invalid compact request count.");
             // Slot bytes past each message's data stay zero. Example: two messages give 24 + 2 *
             // 4152 = 8328 bytes.
@@ -56,25 +56,25 @@ namespace Z32Codex {
             // Anything that does not match the reply layout is returned unchanged, in fixed-width
             // form.
             if (wire.Length < 16 + Message || wire.Length > Limit) return wire;
-            uint a = BitConverter.ToUInt32(wire, 0), dropped = BitConverter.ToUInt32(wire, 4);
-            uint capacity = BitConverter.ToUInt32(wire, 8), count = BitConverter.ToUInt32(wire, 12);
-            if (count > 79 || capacity % Message != 0 || capacity > (uint)wire.Length) return wire;
-            // source covers the 16-byte head plus the count bytes after it. The rest must be whole
+            uint status = BitConverter.ToUInt32(wire, 0), read = BitConverter.ToUInt32(wire, 4);
+            uint capacity = BitConverter.ToUInt32(wire, 8), textLength = BitConverter.ToUInt32(wire, 12);
+            if (textLength > 79 || capacity % Message != 0 || capacity > (uint)wire.Length) return wire;
+            // source covers the 16-byte head plus the textLength bytes after it. The rest must be whole
             // slots.
-            int source = 16 + (int)count, messageCount = (wire.Length - source) / Message;
+            int source = 16 + (int)textLength, messageCount = (wire.Length - source) / Message;
             if (messageCount < 1 || messageCount > 255 || wire.Length != source + messageCount * Message) return wire;
             // More slots than capacity covers is allowed only in the narrow case below: 1 to 8
-            // extra, capacity of at most one slot, dropped 1, and a and count both 0.
+            // extra, capacity of at most one slot, read 1, and status and textLength both 0.
             int extra = messageCount - (int)(capacity / Message);
             bool countOk = extra == 0
-                ? dropped == (uint)messageCount
-                : extra >= 1 && extra <= 8 && capacity / Message <= 1 && dropped == 1 && a == 0 && count == 0;
+                ? read == (uint)messageCount
+                : extra >= 1 && extra <= 8 && capacity / Message <= 1 && read == 1 && status == 0 && textLength == 0;
             if (!countOk) return wire;
             int output = Prefix + source;
             for (int r = source; r < wire.Length; r += Message) {
                 uint dataCount = BitConverter.ToUInt32(wire, r + 16);
                 if (dataCount > MaxData) return wire;
-                // Example: one message with 10 data bytes and count 0 shrinks from 16 + 4152 =
+                // Example: one message with 10 data bytes and textLength 0 shrinks from 16 + 4152 =
                 // 4168 to 5 + 16 + 34 = 55 bytes.
                 output += Header + (int)dataCount;
             }
