@@ -35,7 +35,7 @@ internal static class UpdateService {
   // The signature covers role, version, size and hash together, so changing any one of them in the
   // manifest fails the check.
   string payload="DiagMost/update/v1/"+item.Role+"/"+item.Version+"/"+item.Size.ToString(Invariant)+"/"+item.Sha256;
-  if(!Trust.Check("BgIAAAAkAABSU0ExAAgAAAEAAQDx0w163LD1ZEOXIyBxbowwofJyp4k6NisV9Vvob5V8M7hIrrJVLmHsS4lhL8+PLB/ZfcBOQxjToF1iG5FrWBdWa/Cl9tlztoNbeke6ZUP+PANgwTKicN8DLzDw7qoUkradStnhA/QYhhcQ2THwFAY+q4bX934Sl9ygd6obVqlQaEyDh+FMh0y+SQIV6iSXLSGHDoD0QKhrbt4oSC/5QnxxtjE7TopABv/yoMknPK10bOGFpEfu39Wfh27ioXorac7EdXCKqzvSBorL2C3JRqiWJRzrA9HofXteuaYi5iRmjKK0ZB69gGZzq+Z0ouedHdeoC+V8urT7gyeLMz1x712m",payload,item.Signature)) throw BadManifest();
+  if(!Trust.Check(PublicRoot.Blob,payload,item.Signature)) throw BadManifest();
  }
  static UpdateRelease Parse(byte[] data,int length,string role) {
   string raw=Encoding.ASCII.GetString(data,0,length).Trim(' ','\t','\r','\n');
