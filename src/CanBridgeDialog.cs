@@ -44,13 +44,13 @@ internal sealed class CanBridgeDialog : Form {
     /// Flush.
     /// </summary>
     readonly ConcurrentQueue<CanEvent> queue = new ConcurrentQueue<CanEvent>();
-    readonly string[] props = new String[] {
+    readonly string[] statNames = new String[] {
         Lang.T("К клиенту", "To client"),
         Lang.T("К планшету", "To tablet"),
         Lang.T("Передано", "Transferred"),
         Lang.T("Время", "Elapsed time")
     };
-    readonly int[] xx = { 31, 246, 461, 676 };
+    readonly int[] statXs = { 31, 246, 461, 676 };
     int sent, received; long bytes, elapsed; string status = Lang.T("Готов к проверке", "Ready to test"); Color state = Dm.Muted;
     CancellationTokenSource stop;
     bool exitAfter;
@@ -231,10 +231,10 @@ internal sealed class CanBridgeDialog : Form {
                     "No hardware or internet required. The model includes network latency and 12 ms per response.");
         Dm.T(g, detail, 35, 199, 835, 25, 13F, Real ? Dm.Amber : Dm.Muted, false);
         for (int i = 0; i < 4; i++) {
-            int x = xx[i];
+            int x = statXs[i];
             // The last statistics box is 17 px wider to fit the elapsed time text.
             Dm.Box(g, x - 15, 243, 210 + (i == 3 ? 17 : 0), 77, Dm.White, Dm.Line, 10);
-            Dm.T(g, props[i], x, 250, 184, 22, 14F, Dm.Muted, true);
+            Dm.T(g, statNames[i], x, 250, 184, 22, 14F, Dm.Muted, true);
             string value = i == 0 ? sent.ToString()
                 : i == 1 ? received.ToString()
                 : i == 2 ? Dm.SizeText(bytes)
