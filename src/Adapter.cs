@@ -80,7 +80,7 @@ internal sealed class Adapter {
             fs.Position = 60;
             uint lfanew = r.ReadUInt32();
             // lfanew must leave room for the 4-byte PE signature plus the 20-byte file header.
-            if (lfanew < 64 || (long)lfanew > fs.Length - 24) return null;
+            if (lfanew < 64 || lfanew > fs.Length - 24) return null;
             fs.Position = lfanew;
             if (r.ReadUInt32() != 0x00004550 || r.ReadUInt16() != (is64 ? 0x8664 : 0x014C)) return null;
             fs.Position = lfanew + 22;

@@ -301,7 +301,7 @@ internal class Shell : Form
         AutoScroll = true;
         Dm.Put(this, header, 0, 0, width, 64);
         // 64 + 586 = 650, so content ends exactly at the largest client height.
-        Dm.Put(this, content, 0, 64, width, 622 - 36);
+        Dm.Put(this, content, 0, 64, width, 586);
         header.BackColor = Dm.Dark;
         header.Paint += delegate(object o, PaintEventArgs e)
         {
