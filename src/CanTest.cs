@@ -29,7 +29,7 @@ internal sealed class CanEvent {
 }
 internal sealed class CanPump {
  private readonly ICanPort local,remote;private readonly CanRoute route;private readonly Func<long> time;private readonly Action<CanEvent> log;private readonly CancellationToken cancel;private readonly Func<bool> alive;internal int OutCount,InCount;internal long Bytes;
- internal CanPump(ICanPort a,ICanPort b,CanRoute r,Func<long> clock,Action<CanEvent> sink,CancellationToken token,Func<bool> valid){local=a;remote=b;route=r;time=clock;log=sink;cancel=token;alive=valid;}
+ internal CanPump(ICanPort tablet,ICanPort client,CanRoute config,Func<long> clock,Action<CanEvent> sink,CancellationToken token,Func<bool> valid){local=tablet;remote=client;route=config;time=clock;log=sink;cancel=token;alive=valid;}
  private void Check(){cancel.ThrowIfCancellationRequested();if(!alive())throw new IOException(Lang.T("Сеанс прерван. Передача остановлена без повтора.","Session interrupted. Transmission stopped without retrying."));}
  /// <summary>
  /// tx writes to the client adapter; otherwise the write goes to the bench. ISO-TP accepts 1 to

@@ -64,10 +64,10 @@ internal sealed class EdgeLink : IDisposable
                 // The row count is bounded by the bytes actually returned: each row takes 24 bytes
                 // after the 4-byte count, so for example 52 bytes allow at most 2 rows.
                 if (count < 0 || count > (length - 4) / 24) return false;
-                for (int offset = 0; offset < count; offset++)
+                for (int index = 0; index < count; index++)
                 {
                     // MIB_TCPROW_OWNER_PID, every field bounded by the checked length.
-                    int row = 4 + offset * 24;
+                    int row = 4 + index * 24;
                     if (Marshal.ReadInt32(table, row + 20) == owner &&
                         Marshal.ReadInt32(table, row + 4) == 0x0100007F &&
                         Marshal.ReadInt32(table, row + 12) == 0x0100007F &&
